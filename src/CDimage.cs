@@ -352,6 +352,24 @@ namespace CD_nanika
         }
 
         public void deletefile(int soe){
+            FileStream fs2 = File.Open(cdfilepath, FileMode.Open);
+            try{
+                byte[] dirsector=new byte[2048];
+                int start=dirs[soe].thispoint-16;
+                fs2.Seek(2352*pathtableRecord[2]+16, SeekOrigin.Begin);
+                fs2.Read(dirsector,0,2048);
+                int len=dirsector[start];
+                Array.Copy(dirsector,start+len,dirsector,start,2048-start-len);
+                Array.Clear(dirsector,2048-len,len);
+                fs2.Seek(2352*pathtableRecord[2], SeekOrigin.Begin);
+                fs2.Write(createSector_mode1(dirsector,pathtableRecord[2]+150),0,2352);
+                dirs.RemoveAt(soe);
+                for(int i=soe;i<dirs.Count;i++){
+                    dirs[i].thispoint-=len;
+                }
+            }finally{
+                fs2.Close();
+            }
         }
 
         private byte[] createblank(){
