@@ -417,7 +417,7 @@ namespace CD_nanika
             returnbyte[1]=return10byte((secnum)%60 );
             secnum/=60;
 
-            returnbyte[2]=return10byte((secnum)%60 );
+            returnbyte[2]=return10byte((secnum)%100 );
             secnum/=60;
             returnbyte[3]=return10byte((secnum)%60 );
             
@@ -446,9 +446,7 @@ namespace CD_nanika
             returnbyte[13]=return10byte(secnum % 60);
             secnum/=60;
 
-            returnbyte[12]=return10byte(secnum % 60);
-            secnum/=60;
-            returnbyte[11]=return10byte(secnum % 60);
+            returnbyte[12]=return10byte(secnum % 100);
             
             
             returnbyte[15]=1;
@@ -466,9 +464,7 @@ namespace CD_nanika
             returnbyte[13]=return10byte(secnum % 60);
             secnum/=60;
 
-            returnbyte[12]=return10byte(secnum % 60);
-            secnum/=60;
-            returnbyte[11]=return10byte(secnum % 60);
+            returnbyte[12]=return10byte(secnum % 100);
             returnbyte[15]=2;
             createblank().CopyTo(returnbyte,0);
             by.CopyTo(returnbyte,16);

@@ -141,6 +141,9 @@ namespace CD_nanika
             Assert.Equal(new byte[] { 0x5E, 0x93, 0x51, 0x92 }, s.Skip(2064).Take(4));
             Assert.Equal(new byte[] { 0x42, 0x13, 0x28, 0x94 }, s.Skip(2076).Take(4));
             Assert.Equal(new byte[] { 0x89, 0x7C, 0x8E, 0x23 }, s.Skip(2348));
+            // past 60 minutes the minute goes on in BCD and the sync stays
+            Assert.Equal(new byte[] { 0, 0x61, 0x00, 0x00 }, wrap.createSector_mode1(new byte[2048], 61 * 4500).Skip(11).Take(4));
+            Assert.Equal(new byte[] { 0, 0x61, 0x00, 0x00 }, wrap.createSector_mode2(new byte[2332], 61 * 4500).Skip(11).Take(4));
         }
 
         [Fact]
@@ -149,6 +152,17 @@ namespace CD_nanika
             Assert.Equal(new[] { "00:04:30", "00:02:40", "00:04:40" }, new CDimage(WriteBin(180, 10, 20, new byte[180 * 2048])).returnFirstSector());
             // the seconds borrow a minute
             Assert.Equal(new[] { "00:04:30", "00:58:20", "01:00:20" }, new CDimage(WriteBin(180, 4190, 0, new byte[180 * 2048])).returnFirstSector());
+            // past 60 minutes: a sparse image whose last MODE2 sector stands at 61:01:74
+            string big = Path.Combine(dir, "big.bin");
+            using (var fs = File.Create(big))
+            {
+                fs.SetLength(61 * 4500 * 2352L);
+                fs.Seek(100 * 2352, SeekOrigin.Begin);
+                fs.Write(wrap.createSector_mode1(new byte[2048], 250), 0, 2352);
+                fs.Seek((61 * 4500 - 1) * 2352L, SeekOrigin.Begin);
+                fs.Write(wrap.createSector_mode2(new byte[2332], 61 * 4500 + 149), 0, 2352);
+            }
+            Assert.Equal(new[] { "00:03:26", "61:00:00", "61:02:00" }, new CDimage(big).returnFirstSector());
         }
 
         [Fact]
