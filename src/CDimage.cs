@@ -468,7 +468,9 @@ namespace CD_nanika
             returnbyte[15]=2;
             createblank().CopyTo(returnbyte,0);
             by.CopyTo(returnbyte,16);
-            calcEDC_mode2(returnbyte).CopyTo(returnbyte,2348);
+            if((returnbyte[18]&0x20)!=0){ //Form 2 のみ EDC を書く (Form 1 の EDC と ECC はアドレスに依らない)
+                calcEDC_mode2(returnbyte).CopyTo(returnbyte,2348);
+            }
 
             return returnbyte;
         }
@@ -517,9 +519,9 @@ namespace CD_nanika
                                     fs2.Write(createSector_mode1(b,(int)(fs2pos+tblsectorsa+150)),0,2352);
                                 }else if(buffer2[3]==2 || mode==2){
                                     mode=2;
-                                    b = new byte[2332];
+                                    b = new byte[2336];
                                     fs2.Seek((fs2pos*2352+16), SeekOrigin.Begin);
-                                    fs2.Read(b, 0, 2332);
+                                    fs2.Read(b, 0, 2336);
 
                                     fs2.Seek((fs2pos*2352+tblsectorsa*2352), SeekOrigin.Begin);
                                     fs2.Write(createSector_mode2(b,(int)(fs2pos+tblsectorsa+150)),0,2352);

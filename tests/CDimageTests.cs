@@ -214,6 +214,10 @@ namespace CD_nanika
             string path = MakeBin(5, 3, ("A.TXT", 300), ("B.DAT", 5000), ("C.TXT", 100));
             byte[] before = File.ReadAllBytes(path);
             long data = before.Length / 2352 - 8;
+            // the first MODE2 sector is form 1 (submode 0): its EDC and ECC do not hang on the address and move as they are
+            before[data * 2352 + 18] = 0;
+            before[data * 2352 + 2351] ^= 0xFF;
+            File.WriteAllBytes(path, before);
             string cue = Path.Combine(dir, "t.cue");
             File.WriteAllLines(cue, new[] { "FILE \"t.bin\" BINARY", "  TRACK 01 MODE1/2352", "    INDEX 01 00:00:00",
                 "  TRACK 02 MODE2/2352", "    INDEX 01 " + Msf(data), "  TRACK 03 AUDIO", "    INDEX 01 " + Msf(data + 5) });
@@ -237,6 +241,11 @@ namespace CD_nanika
                 byte[] moved = Sector(bin, s + 2, 0, 2352);
                 if (s < data)
                     Assert.Equal(wrap.createSector_mode1(Sector(before, s, 16, 2048), (int)s + 152), moved);
+                else if (s == data)
+                {
+                    Assert.Equal(wrap.createSector_mode2(new byte[2332], (int)s + 152).Take(16), moved.Take(16));
+                    Assert.Equal(Sector(before, s, 16, 2336), moved.Skip(16));
+                }
                 else if (s < data + 5)
                     Assert.Equal(wrap.createSector_mode2(Sector(before, s, 16, 2332), (int)s + 152), moved);
                 else
