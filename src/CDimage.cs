@@ -20,10 +20,10 @@ namespace CD_nanika
             }
             public List<int> index = new List<int>();
 
-            public cueFile(string test){
-                filepath=test;
+            public cueFile(string cuef){
+                filepath=cuef;
                 int mode=-1;
-                foreach(string line in File.ReadLines(test)){
+                foreach(string line in File.ReadLines(cuef)){
                     if(mode==-1){
                         if(line.Contains("TRACK")){
                             if(line.Contains("MODE1/2352")){
@@ -132,12 +132,12 @@ namespace CD_nanika
                 }
                 return true;
             }
-            public void overwritefirstSec(long length){
-                bytefirstsecnum=length;
+            public void overwritefirstSec(long secnum){
+                bytefirstsecnum=secnum;
                 for(int i=0;i<4;i++){
-                    fileFirstSecnum_both[i]=(byte)(length%256);
-                    fileFirstSecnum_both[7-i]=(byte)(length%256);
-                    length/=256;
+                    fileFirstSecnum_both[i]=(byte)(secnum%256);
+                    fileFirstSecnum_both[7-i]=(byte)(secnum%256);
+                    secnum/=256;
                 }
             }
 
@@ -210,7 +210,7 @@ namespace CD_nanika
             }
             return b[0].ToString("X2")+":"+b[1].ToString("X2")+":"+b[2].ToString("X2");
         }
-        byte[] returnPlus2Sector(byte[] b){
+        byte[] returnMinus2Sector(byte[] b){
             
                 b[2]-=1;
             
@@ -244,7 +244,7 @@ namespace CD_nanika
                     if(buffer[0]==plus2[2] && buffer[1]==plus2[1] && buffer[2]==plus2[0]){
                         if(n==0 && buffer[3]==2){
                             finishbyte[2]=returnPlusSector(buffer);
-                            finishbyte[1]=returnPlusSector(returnPlus2Sector(buffer));
+                            finishbyte[1]=returnPlusSector(returnMinus2Sector(buffer));
                             n++;
                         }else if(n!=0  && buffer[3]==1){
 
@@ -279,7 +279,7 @@ namespace CD_nanika
             // dcba
             return (a>>24) + (a>>16)%0x100*0x100 +  (a>>8)%0x100*0x10000 +(a%0x100 <<24);
         }
-        byte[] pathtableRecord = new byte[34];
+        byte[] rootDirRecord = new byte[34];
 
         long totalSecNum;
         List<directries> dirs;
@@ -302,8 +302,8 @@ namespace CD_nanika
 
                 byte[] temp2 = new byte[9042]; 
                 fs.Seek((2352*16)+172, SeekOrigin.Begin);
-                fs.Read(pathtableRecord,0,34);
-                fs.Seek(2352*pathtableRecord[2], SeekOrigin.Begin);
+                fs.Read(rootDirRecord,0,34);
+                fs.Seek(2352*rootDirRecord[2], SeekOrigin.Begin);
                 fs.Read(temp2,0,2352);
                 for(int a=16;a<temp2.Length;a+=temp2[a]){
                     if(temp2[a]==0){
@@ -347,7 +347,7 @@ namespace CD_nanika
             return enc.GetString(cdn);
         }
 
-        public bool returnfilelength(int soe,long filesize){
+        public bool isfilelonger(int soe,long filesize){
             return returnfilesectornum(filesize)>returnfilesectornum(dirs[soe].dirlength);
         }
 
@@ -356,13 +356,13 @@ namespace CD_nanika
             try{
                 byte[] dirsector=new byte[2048];
                 int start=dirs[soe].thispoint-16;
-                fs2.Seek(2352*pathtableRecord[2]+16, SeekOrigin.Begin);
+                fs2.Seek(2352*rootDirRecord[2]+16, SeekOrigin.Begin);
                 fs2.Read(dirsector,0,2048);
                 int len=dirsector[start];
                 Array.Copy(dirsector,start+len,dirsector,start,2048-start-len);
                 Array.Clear(dirsector,2048-len,len);
-                fs2.Seek(2352*pathtableRecord[2], SeekOrigin.Begin);
-                fs2.Write(createSector_mode1(dirsector,pathtableRecord[2]+150),0,2352);
+                fs2.Seek(2352*rootDirRecord[2], SeekOrigin.Begin);
+                fs2.Write(createSector_mode1(dirsector,rootDirRecord[2]+150),0,2352);
                 dirs.RemoveAt(soe);
                 for(int i=soe;i<dirs.Count;i++){
                     dirs[i].thispoint-=len;
@@ -372,7 +372,7 @@ namespace CD_nanika
             }
         }
 
-        private byte[] createblank(){
+        private byte[] createsync(){
             byte[] a={0,0xff,0xff,0xff,0xff,0xff,0xff,0xff,0xff,0xff,0xff};
             return a;
         }
@@ -450,7 +450,7 @@ namespace CD_nanika
             
             
             returnbyte[15]=1;
-            createblank().CopyTo(returnbyte,0);
+            createsync().CopyTo(returnbyte,0);
             by.CopyTo(returnbyte,16);
             calcEDC_mode1(returnbyte).CopyTo(returnbyte,2064);
             returnbyte=ECC_Populate(returnbyte,0,new byte[276],2076,false);
@@ -466,7 +466,7 @@ namespace CD_nanika
 
             returnbyte[12]=return10byte(secnum % 100);
             returnbyte[15]=2;
-            createblank().CopyTo(returnbyte,0);
+            createsync().CopyTo(returnbyte,0);
             by.CopyTo(returnbyte,16);
             if((returnbyte[18]&0x20)!=0){ //Form 2 のみ EDC を書く (Form 1 の EDC と ECC はアドレスに依らない)
                 calcEDC_mode2(returnbyte).CopyTo(returnbyte,2348);
@@ -483,7 +483,7 @@ namespace CD_nanika
                 byte[] read=new byte[2048];
                 
 
-                if(returnfilelength(soe,fs.Length)){
+                if(isfilelonger(soe,fs.Length)){
                     //ファイルが長い場合
                     
                     if(System.Windows.Forms.MessageBox.Show("セクタ数が元ファイルより多くなります。\nイメージを拡張して置き換えますか？\n事前に BIN と CUE のバックアップを取ってください。","確認",MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation,MessageBoxDefaultButton.Button2)==DialogResult.Yes){
@@ -506,8 +506,8 @@ namespace CD_nanika
                             byte[] buffer2 = new byte[4];
                             fs2.Seek((fs2pos*2352+12), SeekOrigin.Begin);
                             fs2.Read(buffer2, 0, 4);
-                            var returnaa=returnSectorPlus2((int)fs2pos);
-                            if((buffer2[0]==returnaa[2] && buffer2[1]==returnaa[1] && buffer2[2]==returnaa[0] )||mode<=2){
+                            var plus2=returnSectorPlus2((int)fs2pos);
+                            if((buffer2[0]==plus2[2] && buffer2[1]==plus2[1] && buffer2[2]==plus2[0] )||mode<=2){
 
                                 if(buffer2[3]==1 || mode==1){
                                     mode=1;
@@ -561,7 +561,7 @@ namespace CD_nanika
                             if(dirs[i].bytefirstsecnum>=moveSec){
                                 dirs[i].overwritefirstSec(dirs[i].bytefirstsecnum+tblsectorsa);
                                 byte[] bin=dirs[i].overwriteDiretory();
-                                fs2.Seek(2352*pathtableRecord[2]+dirs[i].thispoint, SeekOrigin.Begin);
+                                fs2.Seek(2352*rootDirRecord[2]+dirs[i].thispoint, SeekOrigin.Begin);
                                 fs2.Write(bin,0,bin.Length);
                             }
                         }
@@ -571,12 +571,12 @@ namespace CD_nanika
 
                             byte[] bin=dirs[soe].overwriteDiretory();
                             byte[] dirsector=new byte[2048];
-                            fs2.Seek(2352*pathtableRecord[2]+dirs[soe].thispoint, SeekOrigin.Begin);
+                            fs2.Seek(2352*rootDirRecord[2]+dirs[soe].thispoint, SeekOrigin.Begin);
                             fs2.Write(bin,0,bin.Length);
-                            fs2.Seek(2352*pathtableRecord[2]+16, SeekOrigin.Begin);
+                            fs2.Seek(2352*rootDirRecord[2]+16, SeekOrigin.Begin);
                             fs2.Read(dirsector,0,2048);
-                            fs2.Seek(2352*pathtableRecord[2], SeekOrigin.Begin);
-                            fs2.Write(createSector_mode1(dirsector,pathtableRecord[2]+150),0,2352);
+                            fs2.Seek(2352*rootDirRecord[2], SeekOrigin.Begin);
+                            fs2.Write(createSector_mode1(dirsector,rootDirRecord[2]+150),0,2352);
 
                         }
                         //全体の先頭とセクタ数を変更
@@ -613,8 +613,8 @@ namespace CD_nanika
                     
                     return true;
                 }else{
-                    long tanka=returnfilesectornum(fs.Length);
-                    for(long i=0;i<tanka;i++){
+                    long shinlen=returnfilesectornum(fs.Length);
+                    for(long i=0;i<shinlen;i++){
                         fs2.Seek((dirs[soe].bytefirstsecnum+i)*2352, SeekOrigin.Begin);
 
                         int valuesa =((int)dirs[soe].bytefirstsecnum+150+(int)i);
@@ -648,12 +648,12 @@ namespace CD_nanika
 
                         byte[] bin=dirs[soe].overwriteDiretory();
                         byte[] dirsector=new byte[2048];
-                        fs2.Seek(2352*pathtableRecord[2]+dirs[soe].thispoint, SeekOrigin.Begin);
+                        fs2.Seek(2352*rootDirRecord[2]+dirs[soe].thispoint, SeekOrigin.Begin);
                         fs2.Write(bin,0,bin.Length);
-                        fs2.Seek(2352*pathtableRecord[2]+16, SeekOrigin.Begin);
+                        fs2.Seek(2352*rootDirRecord[2]+16, SeekOrigin.Begin);
                         fs2.Read(dirsector,0,2048);
-                        fs2.Seek(2352*pathtableRecord[2], SeekOrigin.Begin);
-                        fs2.Write(createSector_mode1(dirsector,pathtableRecord[2]+150),0,2352);
+                        fs2.Seek(2352*rootDirRecord[2], SeekOrigin.Begin);
+                        fs2.Write(createSector_mode1(dirsector,rootDirRecord[2]+150),0,2352);
 
                     }
                     fs2.Flush();
@@ -807,8 +807,8 @@ namespace CD_nanika
             return src;
         }
 
-        public string[] returnfileinfo(int aa){
-            return new List<string>(){"LBA:"+dirs[aa].bytefirstsecnum.ToString("#,0"),dirs[aa].dirlength.ToString("#,0")+" byte(s)",returnfilesectornum((int)dirs[aa].dirlength).ToString("#,0")+" sector(s)"}.ToArray();
+        public string[] returnfileinfo(int soe){
+            return new List<string>(){"LBA:"+dirs[soe].bytefirstsecnum.ToString("#,0"),dirs[soe].dirlength.ToString("#,0")+" byte(s)",returnfilesectornum((int)dirs[soe].dirlength).ToString("#,0")+" sector(s)"}.ToArray();
         }
 
         /// <summary>
