@@ -142,7 +142,7 @@ namespace CD_nanika
             }
 
             public byte[] overwriteDiretory(){
-                byte[] sou=new byte[(int)byteRecNum];
+                byte[] sou=new byte[byteRecNum];
                 sou[0]=byteRecNum;
                 sou[1]=exrecnum;
                 for(int i=0;i<8;i++){
@@ -295,10 +295,9 @@ namespace CD_nanika
             {
                 dirs = new List<directries>();
 
-                byte[] temp = new byte[2352];
+                firstsector = new byte[2352];
                 fs.Seek((2352*16), SeekOrigin.Begin);
-                fs.Read(temp, 0, 2352);
-                firstsector=temp;
+                fs.Read(firstsector, 0, 2352);
 
                 byte[] temp2 = new byte[9042]; 
                 fs.Seek((2352*16)+172, SeekOrigin.Begin);
@@ -342,8 +341,7 @@ namespace CD_nanika
 
         public string returntitle(){
             Encoding enc = Encoding.GetEncoding(932);
-            byte[] cdn=new byte[32];
-            cdn=getCDname(firstsector);
+            byte[] cdn=getCDname(firstsector);
             return enc.GetString(cdn);
         }
 
@@ -548,10 +546,10 @@ namespace CD_nanika
                         for(long i=0;i<shinlen;i++){
                             fs2.Seek((dirs[soe].bytefirstsecnum+i)*2352, SeekOrigin.Begin);
                             int valuesa =((int)dirs[soe].bytefirstsecnum+150+(int)i);
-                            fs.Seek((long)(i*2048), SeekOrigin.Begin);
+                            fs.Seek(i*2048, SeekOrigin.Begin);
                             read = new byte[2048];
                             fs.Read(read, 0, 2048);
-                            byte[] bin3 = createSector_mode1(read,(int)valuesa);
+                            byte[] bin3 = createSector_mode1(read,valuesa);
                             fs2.Write(bin3,0,2352);
 
                         }
@@ -590,9 +588,8 @@ namespace CD_nanika
 
                             footersec/=256;
                         }
-                        byte[] bin2=new byte[2352];
                         fs2.Seek((37632), SeekOrigin.Begin);
-                        bin2=createSector_mode1(read,166);
+                        byte[] bin2=createSector_mode1(read,166);
                         fs2.Write(bin2,0,2352);
 
 
@@ -618,7 +615,7 @@ namespace CD_nanika
                         fs2.Seek((dirs[soe].bytefirstsecnum+i)*2352, SeekOrigin.Begin);
 
                         int valuesa =((int)dirs[soe].bytefirstsecnum+150+(int)i);
-                        fs.Seek((long)(i*2048), SeekOrigin.Begin);
+                        fs.Seek(i*2048, SeekOrigin.Begin);
                         read = new byte[2048];
                         fs.Read(read, 0, 2048);
 
@@ -808,7 +805,7 @@ namespace CD_nanika
         }
 
         public string[] returnfileinfo(int soe){
-            return new List<string>(){"LBA:"+dirs[soe].bytefirstsecnum.ToString("#,0"),dirs[soe].dirlength.ToString("#,0")+" byte(s)",returnfilesectornum((int)dirs[soe].dirlength).ToString("#,0")+" sector(s)"}.ToArray();
+            return new List<string>(){"LBA:"+dirs[soe].bytefirstsecnum.ToString("#,0"),dirs[soe].dirlength.ToString("#,0")+" byte(s)",returnfilesectornum(dirs[soe].dirlength).ToString("#,0")+" sector(s)"}.ToArray();
         }
 
         /// <summary>
